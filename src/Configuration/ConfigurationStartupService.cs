@@ -2,6 +2,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 
 namespace TorroZo.Common.Kortex.Configuration;
 
@@ -13,15 +14,18 @@ public class ConfigurationStartupService : IHostedService
     private readonly IServiceProvider _serviceProvider;
     private readonly ILogger<ConfigurationStartupService> _logger;
     private readonly IConfiguration _configuration;
+    private readonly ConfigurationStartupOptions _options;
 
     public ConfigurationStartupService(
         IServiceProvider serviceProvider,
         ILogger<ConfigurationStartupService> logger,
-        IConfiguration configuration)
+        IConfiguration configuration,
+        IOptions<ConfigurationStartupOptions> options)
     {
         _serviceProvider = serviceProvider;
         _logger = logger;
         _configuration = configuration;
+        _options = options.Value;
     }
 
     /// <summary>
@@ -29,14 +33,14 @@ public class ConfigurationStartupService : IHostedService
     /// </summary>
     public async Task StartAsync(CancellationToken cancellationToken)
     {
-        // Any failure in this body is logged and swallowed, so startup always continues with local
-        // configuration.
+        // Any failure in this body is logged; startup continues with local configuration unless
+        // FailOnConfigurationError is set, in which case the failure is thrown.
         try
         {
             _logger.LogInformation("Starting configuration fetch from Kortex server...");
 
-            // Check if configuration fetching is enabled
-            var fetchFromKortex = _configuration.GetValue<bool>("torrozo:platform:fetchFromKortex", true);
+            // Check if configuration fetching is enabled; the configuration key, where set, wins over the option
+            var fetchFromKortex = _configuration.GetValue<bool>("torrozo:platform:fetchFromKortex", _options.FetchFromKortex);
             if (!fetchFromKortex)
             {
                 _logger.LogInformation("Configuration fetching from Kortex is disabled, using local configuration only");
@@ -47,7 +51,7 @@ public class ConfigurationStartupService : IHostedService
             var neuronId = GetNeuronId();
             // An ID found only through "name" or the application name passes this check, but the
             // client's constructor still throws without neuronId or neuron. The catch below
-            // absorbs that.
+            // handles that.
             if (string.IsNullOrEmpty(neuronId))
             {
                 _logger.LogWarning("Neuron ID not found, skipping configuration fetch from Kortex");
@@ -61,9 +65,10 @@ public class ConfigurationStartupService : IHostedService
             var configClient = scope.ServiceProvider.GetRequiredService<ConfigurationClientService>();
 
             // Fetch and merge configuration
-            var mergedConfig = await configClient.FetchAndMergeConfigurationAsync();
+            var mergedConfig = await configClient.FetchAndMergeConfigurationAsync(_options.RequestedSections);
 
-            if (mergedConfig != null)
+            // A failed fetch gives back the local configuration itself
+            if (mergedConfig != _configuration)
             {
                 _logger.LogInformation("Successfully fetched and merged configuration from Kortex for neuron: {NeuronId}", neuronId);
                 
@@ -73,12 +78,16 @@ public class ConfigurationStartupService : IHostedService
             else
             {
                 _logger.LogWarning("Failed to fetch configuration from Kortex, using local configuration only");
+                if (_options.FailOnConfigurationError)
+                    throw new InvalidOperationException("Failed to fetch configuration from Kortex");
             }
         }
         catch (Exception ex)
         {
-            // Don't fail startup if Kortex is unavailable - use local configuration
+            // Unless FailOnConfigurationError is set, don't fail startup if Kortex is unavailable - use local configuration
             _logger.LogError(ex, "Error during configuration startup process");
+            if (_options.FailOnConfigurationError)
+                throw;
         }
     }
 
@@ -138,6 +147,14 @@ public class ConfigurationStartupService : IHostedService
     {
         try
         {
+            // Writes each value that the merge changed into the host's configuration, which
+            // services resolve as IConfiguration
+            foreach (var (key, value) in mergedConfig.AsEnumerable().ToList())
+            {
+                if (value != null && _configuration[key] != value)
+                    _configuration[key] = value;
+            }
+
             _logger.LogInformation("Configuration updated in services");
         }
         catch (Exception ex)
@@ -159,13 +176,8 @@ public static class ConfigurationStartupExtensions
     /// <returns>Service collection</returns>
     public static IServiceCollection AddConfigurationStartup(this IServiceCollection services)
     {
-        // Both overloads register the same client and hosted service; the second also registers
-        // the options delegate.
-        services.AddHttpClient<ConfigurationClientService>();
-        services.AddScoped<ConfigurationClientService>();
-        services.AddHostedService<ConfigurationStartupService>();
-        
-        return services;
+        // Same registration as the second overload, with the default options.
+        return services.AddConfigurationStartup(_ => { });
     }
 
     /// <summary>
@@ -179,8 +191,9 @@ public static class ConfigurationStartupExtensions
         Action<ConfigurationStartupOptions> configureOptions)
     {
         services.Configure(configureOptions);
-        services.AddHttpClient<ConfigurationClientService>();
-        services.AddScoped<ConfigurationClientService>();
+        // The typed client is what StartAsync resolves; Timeout bounds its requests.
+        services.AddHttpClient<ConfigurationClientService>((serviceProvider, client) =>
+            client.Timeout = serviceProvider.GetRequiredService<IOptions<ConfigurationStartupOptions>>().Value.Timeout);
         services.AddHostedService<ConfigurationStartupService>();
         
         return services;

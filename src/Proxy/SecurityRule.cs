@@ -1,3 +1,5 @@
+using TorroZo.Common.Kortex.Common;
+
 namespace TorroZo.Common.Kortex.Proxy;
 
 /// <summary>

@@ -1,0 +1,10 @@
+namespace TorroZo.Common.Kortex.Dns;
+
+public class HealthCheckConfig
+{
+}
+
+public enum LoadBalancingStrategy
+{
+    RoundRobin
+}
