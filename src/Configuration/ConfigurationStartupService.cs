@@ -39,7 +39,8 @@ public class ConfigurationStartupService : IHostedService
         {
             _logger.LogInformation("Starting configuration fetch from Kortex server...");
 
-            // Check if configuration fetching is enabled; the configuration key, where set, wins over the option
+            // Check if configuration fetching is enabled; the configuration key, where set, wins
+            // over the option
             var fetchFromKortex = _configuration.GetValue<bool>("torrozo:platform:fetchFromKortex", _options.FetchFromKortex);
             if (!fetchFromKortex)
             {
@@ -84,7 +85,8 @@ public class ConfigurationStartupService : IHostedService
         }
         catch (Exception ex)
         {
-            // Unless FailOnConfigurationError is set, don't fail startup if Kortex is unavailable - use local configuration
+            // Unless FailOnConfigurationError is set, don't fail startup if Kortex is unavailable -
+            // use local configuration
             _logger.LogError(ex, "Error during configuration startup process");
             if (_options.FailOnConfigurationError)
                 throw;

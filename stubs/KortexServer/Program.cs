@@ -10,8 +10,7 @@ var app = builder.Build();
 
 app.MapPost("/api/configuration/get", (ConfigurationRequest request, IConfiguration configuration, IHostEnvironment environment) =>
 {
-    var secret = configuration.GetSection("Clients")[request.ClientId];
-    if (secret is null || secret != request.ClientSecret)
+    if (configuration.GetSection("Clients")[request.ClientId] != request.ClientSecret)
         return Results.Unauthorized();
 
     var neurons = JsonNode.Parse(File.ReadAllText(Path.Combine(environment.ContentRootPath, "configuration.json")))!;
