@@ -65,10 +65,10 @@ public class ConfigurationClientService
                               throw new InvalidOperationException("Kortex server not configured");
             
             // Ensure URL has proper protocol
-            var kortexUrl = "https://" + kortexServer;
+            var kortexUrl = kortexServer;
             if (!kortexUrl.StartsWith("http"))
             {
-                kortexUrl = "http://" + kortexServer;
+                kortexUrl = "https://" + kortexServer;
             }
 
             // Null sections become an empty list, so the request always carries a section array.
@@ -89,7 +89,7 @@ public class ConfigurationClientService
                 Encoding.UTF8,
                 "application/json");
 
-            var response = await _httpClient.PostAsync($"{kortexUrl}/api/configuration/get", jsonContent);
+            using var response = await _httpClient.PostAsync($"{kortexUrl}/api/configuration/get", jsonContent);
             
             if (!response.IsSuccessStatusCode)
             {

@@ -7,11 +7,15 @@ namespace TorroZo.Common.Kortex.Tests;
 
 public class ConfigurationClientServiceTests
 {
-    [Fact]
-    public async Task Fetch_PostsTheServiceIdentityToTheKortexServer()
+    [Theory]
+    [InlineData("kortex.test")]
+    [InlineData("https://kortex.test")]
+    public async Task Fetch_PostsTheServiceIdentityToTheKortexServer(string kortexServer)
     {
+        var settings = FakeKortex.LocalSettings();
+        settings["torrozo:platform:kortexServer"] = kortexServer;
         var kortex = new FakeKortex(HttpStatusCode.OK, FakeKortex.Answer);
-        using var host = kortex.BuildHost(FakeKortex.LocalSettings());
+        using var host = kortex.BuildHost(settings);
 
         var response = await host.Services.GetRequiredService<ConfigurationClientService>().FetchConfigurationAsync(new() { "platform" });
 
